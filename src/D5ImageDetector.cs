@@ -550,7 +550,7 @@ namespace AutoVantage
                     // e.g. 9x3 is a line, 9x4 a check.
                     bool line = markBox.Height * 3 <= markBox.Width;
                     why = "blue square " + Show(box) + " mark " + markBox.Width + "x" + markBox.Height;
-                    return line ? D5SelectAllState.Indeterminate : D5SelectAllState.Checked;
+                    return line ? D5SelectAllState.PartiallyChecked : D5SelectAllState.Checked;
                 }
             }
         }

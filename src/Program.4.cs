@@ -603,7 +603,7 @@ namespace AutoVantage
                                     while (true)
                                     {
                                     var sceneState = GetD5WebSceneState(rendererWindow, customTitle, out var v3Detail);
-                                    if (sceneState == D5WebSceneState.Unavailable)
+                                    if (sceneState == D5WebSceneState.NotRecognized)
                                     {
                                         if (v3Detail != null && v3Detail != lastV3Detail)
                                         {
