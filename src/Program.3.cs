@@ -288,7 +288,7 @@ namespace AutoVantage
             }
             // Checked after the close, so the tenth wrong dialog is still dismissed before the
             // exception.
-            if (numberOfTry >= 10)
+            if (openWindow == null && numberOfTry >= 10)
                throw new Exception("Load Config failed code A1");
          }
          while (openWindow == null);

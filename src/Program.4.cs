@@ -243,11 +243,12 @@ namespace AutoVantage
                 // If still not found, propagate a failure so the retry can continue
                 if (rendererProcess == null)
                 {
-                    // Throwing makes Retry.WhileException try again. After 120 seconds
-                    // rendererProcess may still be null, and later code dereferences it.
+                    // Throwing makes Retry.WhileException try again. After 120 seconds a Vantage
+                    // search throws a timeout rather than going on with no process; D5's window
+                    // wait below finds D5 again and reports it as not running.
                     throw new Exception("Try to find rendererProcess again");
                 }
-            }, TimeSpan.FromSeconds(120));
+            }, TimeSpan.FromSeconds(120), null, typeOfRenderer == "vantage");
 
             string rendererVersion = null;
             string currentUsingD5ConfigFolderPath = null;
@@ -405,6 +406,9 @@ namespace AutoVantage
                 // hidden might never have been waited on at all.
                 bool sawD5LoadingIndicator = false;
                 int d5ReadySceneUiConsecutiveChecks = 0;
+                // Kept across polls, so the "second child disappeared" branch (D5 < 2.11) sees a
+                // second child that an earlier poll found.
+                bool hasSecondChild = false;
                 DateTime? d5WebNotReadySince = null;
                 bool d5WebUiRecognized = false;
                 DateTime d5LoadProgressAt = DateTime.Now;
@@ -840,9 +844,6 @@ namespace AutoVantage
                         else
                         {
                             Console.WriteLine("Waiting for scene loaded (D5 < 2.11, customTitle=" + (customTitle ?? "(null)") + ")");
-                            // Local to this lambda call, so it is false on every poll. The "second
-                            // child disappeared" branch can never fire.
-                            bool hasSecondChild = false;
                             rendererAutomation?.Dispose();
                             rendererApplication?.Dispose();
                             rendererProcess = FindD5Process();
@@ -1869,10 +1870,9 @@ namespace AutoVantage
                         }
 
                         // Check images number
-                        int imageNumber = CountVideosInFolder(outputRenderFolderPath);
-                            // This count is of videos in the whole folder, not only new ones.
-                            // Videos already present before the render affect whether the count
-                            // matches.
+                        int imageNumber = GetD5VideosWrittenSince(outputRenderFolderPath, d5VideosBeforeRender).Count;
+                            // Only videos new or rewritten since the render began count, so
+                            // videos from an earlier run don't change whether the count matches.
                             if (imageNumber != int.Parse(expectedNumberOfImg))
                             {
                                 throw new Exception("Not enough video while D5 was closed. Expect: " + int.Parse(expectedNumberOfImg) + ". Got: " + imageNumber);
