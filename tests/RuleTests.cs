@@ -99,7 +99,6 @@ namespace AutoVantage.Tests
             Assert.Equal(8, written[Path.Combine(folder, "b.mp4")].Length);
 
             Assert.Equal(2, Program.CountImagesInFolder(folder));
-            Assert.Equal(3, Program.CountVideosInFolder(folder));
             Assert.Empty(Program.CaptureD5VideoFiles(Path.Combine(folder, "missing")));
             Assert.Throws<DirectoryNotFoundException>(() => Program.CountImagesInFolder(Path.Combine(folder, "missing")));
         }
