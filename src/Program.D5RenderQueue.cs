@@ -627,10 +627,10 @@ namespace AutoVantage
 			D5SelectAllState latestClearlyDetectedState = D5SelectAllState.Unknown;
 			checkboxCenter = System.Drawing.Point.Empty;
 			D5SelectAllState previousReadableState = D5SelectAllState.Unknown;
-			int stableReadableSamples = 0;
+			int samplesTaken = 0;
 			do
 			{
-				stableReadableSamples++;
+				samplesTaken++;
 				// Sleeping before every sample gives the UI time to repaint after the click, so
 				// even the first reading is taken after a pause.
 				Thread.Sleep(150);
@@ -661,7 +661,7 @@ namespace AutoVantage
 
 				previousReadableState = state;
 			}
-			while (DateTime.UtcNow < stateCheckDeadline || stableReadableSamples < 3);
+			while (DateTime.UtcNow < stateCheckDeadline || samplesTaken < 3);
 
 			// Unknown means no two back-to-back samples ever agreed. In that case checkboxCenter
 			// stays Point.Empty.

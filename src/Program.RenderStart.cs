@@ -413,19 +413,19 @@ namespace AutoVantage
 
          Retry.WhileException(() =>
          {
-            int processId;
+            int vantageClosedExitCode;
             // The Vantage process is looked up again on every pass, because the tracked one may
             // have exited and been replaced. A null result ends the retry without an exception,
             // and the caller sees it through vantageClosed.
             var current = ResolveAssociatedVantageProcess(
-               customTitle, trackedVantageProcessId, out processId);
+               customTitle, trackedVantageProcessId, out vantageClosedExitCode);
             if (current == null)
             {
                Console.WriteLine(BuildAssociatedVantageClosedMessage(
                   "opening render queue by Ctrl+R",
                   customTitle,
                   trackedVantageProcessId,
-                  processId));
+                  vantageClosedExitCode));
                localVantageClosed = true;
                return;
             }

@@ -1406,13 +1406,13 @@ namespace AutoVantage
                                 Console.WriteLine("=====  Open Render Queue window #" + openRenderQueueAttempt + "  =====");
                                 // The usr.ini sections are read before maximising, so the layout
                                 // saved here is the one to restore afterwards.
-                                var maximizeRestorationBships = d5UsrIni != null
+                                var layoutBeforeThisMaximize = d5UsrIni != null
                                     ? restoredD5IniSections.ToDictionary(section => section, section => d5UsrIni.ReadSection(section))
                                     : null;
                                 // First success only: a later attempt would retake
                                 // the snapshot in its already maximized state.
                                 if (MaximizeD5Window(window, mainWindowHandle) && d5LayoutBeforeMaximize == null)
-                                    d5LayoutBeforeMaximize = maximizeRestorationBships;
+                                    d5LayoutBeforeMaximize = layoutBeforeThisMaximize;
 
                                 // The final argument is true from the second attempt on, which
                                 // allows a looser check once a click may already have been sent.
@@ -1869,13 +1869,13 @@ namespace AutoVantage
                             Console.WriteLine($"Restored {restoredSettingsCount} D5 window layout setting(s) changed by maximizing it.");
                         }
 
-                        // Check images number
-                        int imageNumber = GetD5VideosWrittenSince(outputRenderFolderPath, d5VideosBeforeRender).Count;
+                        // Check the number of videos
+                        int videoCount = GetD5VideosWrittenSince(outputRenderFolderPath, d5VideosBeforeRender).Count;
                             // Only videos new or rewritten since the render began count, so
                             // videos from an earlier run don't change whether the count matches.
-                            if (imageNumber != int.Parse(expectedNumberOfImg))
+                            if (videoCount != int.Parse(expectedNumberOfImg))
                             {
-                                throw new Exception("Not enough video while D5 was closed. Expect: " + int.Parse(expectedNumberOfImg) + ". Got: " + imageNumber);
+                                throw new Exception("Not enough video while D5 was closed. Expect: " + int.Parse(expectedNumberOfImg) + ". Got: " + videoCount);
                             }
 
                         return true; // d5 was closed
