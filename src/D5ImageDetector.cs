@@ -64,7 +64,7 @@ namespace AutoVantage
             // e.g. a learned 1.5 gives 1.2 to 1.875, and a learned 2.4 gives 1.92 to 2.5.
             if (hints != null && hints.UiScale.HasValue)
             {
-                minScale = Math.Max(MinScale, hints.UiScale.Value * 0.8);
+                minScale = Math.Max(MinScale, hints.UiScale.Value * HintBandLow);
                 maxScale = Math.Min(MaxScale, hints.UiScale.Value * HintBandHigh);
                 return;
             }
@@ -568,7 +568,7 @@ namespace AutoVantage
                 double aspect = (double)candidate.Width / candidate.Height;
                 bool squarish = aspect >= 0.8 && aspect <= 1.25;
                 // Squares must be at least 8 px and between 0.8 and 2 label heights plus 1 tall.
-                bool sized = candidate.Height >= 8 && candidate.Height >= labelHeight * 0.8 && candidate.Height <= labelHeight * 2.0 + 1;
+                bool sized = candidate.Height >= MinShapeHeight && candidate.Height >= labelHeight * 0.8 && candidate.Height <= labelHeight * 2.0 + 1;
                 // The square's centre must lie within a quarter label height, and at least 2 px,
                 // of the label's centre line.
                 bool centred = Math.Abs(candidate.Y + candidate.Height / 2 - labelCenterY) <= Math.Max(2, labelHeight / 4);

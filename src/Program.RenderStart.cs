@@ -243,7 +243,7 @@ namespace AutoVantage
                   throw new Exception("try again");
                }
             }, TimeSpan.FromSeconds(10));
-            var rect = openConfig.AsButton().BoundingRectangle;
+            var rect = openConfig.BoundingRectangle;
             // The click goes to the item's top-left corner, the rectangle's X and Y, not its
             // centre.
             FlaUI.Core.Input.Mouse.LeftClick(new System.Drawing.Point(rect.X, rect.Y));

@@ -133,10 +133,9 @@ namespace AutoVantage
             {
                 if (typeOfRenderer == "vantage")
                 {
-                    int _vantageClosedExitCode;
                     // The exit code is unused here. This first lookup only needs a process; a
                     // closed Vantage just shows up as null and causes a retry.
-                    rendererProcess = ResolveAssociatedVantageProcess(customTitle, trackedVantageProcessId, out _vantageClosedExitCode);
+                    rendererProcess = ResolveAssociatedVantageProcess(customTitle, trackedVantageProcessId, out _);
 
                     // version retrieval should not abort the whole flow
                     if (rendererProcess != null)
@@ -318,10 +317,9 @@ namespace AutoVantage
                     }, TimeSpan.FromSeconds(1200));
                     if (vantageClosedBeforeSceneLoadComplete)
                     {
-                        int _vantageClosedExitCode = 0;
                         // The exit code reported on this path is always 0, because the real code
                         // was local to the retry lambda.
-                        throw new Exception(BuildAssociatedVantageClosedMessage("waiting for scene load", customTitle, trackedVantageProcessId, _vantageClosedExitCode));
+                        throw new Exception(BuildAssociatedVantageClosedMessage("waiting for scene load", customTitle, trackedVantageProcessId, 0));
                     }
                     if (!sceneLoadedSuccess)
                     {
@@ -1153,8 +1151,7 @@ namespace AutoVantage
                                 false);
                                 if (vantageClosedBeforeRenderQueueOpened)
                                 {
-                                    int _vantageClosedExitCode = 0;
-                                    throw new Exception(BuildAssociatedVantageClosedMessage("finding render queue button", customTitle, trackedVantageProcessId, _vantageClosedExitCode));
+                                    throw new Exception(BuildAssociatedVantageClosedMessage("finding render queue button", customTitle, trackedVantageProcessId, 0));
                                 }
                                 AutomationElement startBtn = null;
                                 if (renderQueueBtn != null)
@@ -1189,8 +1186,7 @@ namespace AutoVantage
                                     startBtn = OpenRenderQueueByCtrlRAndGetStartBtn(window, rendererProcess, customTitle, trackedVantageProcessId, out vantageClosedDuringCtrlR);
                                     if (vantageClosedDuringCtrlR)
                                     {
-                                        int _vantageClosedExitCode = 0;
-                                        throw new Exception(BuildAssociatedVantageClosedMessage("opening render queue by Ctrl+R", customTitle, trackedVantageProcessId, _vantageClosedExitCode));
+                                        throw new Exception(BuildAssociatedVantageClosedMessage("opening render queue by Ctrl+R", customTitle, trackedVantageProcessId, 0));
                                     }
                                 }
                                 if (startBtn == null)
